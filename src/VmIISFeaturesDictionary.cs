@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 using System.Collections.Generic;
-using VmSetupWizardTypes;
+using Enums = VmSetupWizardTypes.Enums;
 using VmSetupWizardUtil;
 using System.Resources;
 using VmIISFeaturesEngine.Properties;
@@ -58,10 +58,11 @@ namespace VmIISFeaturesEngine
         {
             string strRegKey = string.Empty;
             Enums.OSVersion nCurrOSVersion = GeneralUtilProvider.GetOSVersion();
-            // Same override rule as the enable command: _REGKEY_WINRT is used on 2012 and 2012 R2
-            // when present, otherwise _REGKEY.
-            if (Enums.OSVersion.VIRTUALMACHINE_WINDOWS_2012 == nCurrOSVersion ||
-                Enums.OSVersion.VIRTUALMACHINE_WINDOWS_2012_R2 == nCurrOSVersion)
+            // Same override rule as the enable command: _REGKEY_WINRT is used on 2012, 2012 R2 and
+            // 2016 when present, otherwise _REGKEY.
+            if (Enums.OSVersion.Win2K12 == nCurrOSVersion ||
+                Enums.OSVersion.Win2K12R2 == nCurrOSVersion ||
+                Enums.OSVersion.Win2K16 == nCurrOSVersion)
             {
                 strRegKey = m_resManager.GetString(strFeatureID.ToUpperInvariant() + "_REGKEY_WINRT");
                 if (string.IsNullOrEmpty(strRegKey))
@@ -116,22 +117,22 @@ namespace VmIISFeaturesEngine
             // Any OS version not listed falls through and returns string.Empty.
             switch (nCurrOSVersion)
             {
-                case Enums.OSVersion.VIRTUALMACHINE_WINDOWS_2003:
+                case Enums.OSVersion.Win2K8:
                     {
                         strEnableCmd = m_resManager.GetString(strFeatureID.ToUpperInvariant() + "_SRVMGRCMD");
                         break;
                     }
-                case Enums.OSVersion.VIRTUALMACHINE_WINDOWS_2008:
-                case Enums.OSVersion.VIRTUALMACHINE_WINDOWS_2008_R2:
+                case Enums.OSVersion.Win2K8R2:
                     {
                         strEnableCmd = m_resManager.GetString(strFeatureID.ToUpperInvariant() + "_DISMCMD");
                         break;
                     }
-                case Enums.OSVersion.VIRTUALMACHINE_WINDOWS_2012:
-                case Enums.OSVersion.VIRTUALMACHINE_WINDOWS_2012_R2:
+                case Enums.OSVersion.Win2K12:
+                case Enums.OSVersion.Win2K12R2:
+                case Enums.OSVersion.Win2K16:
                     {
-                        // On 2012 and 2012 R2, the _WINRT command overrides the shared one.
-                        // Features without it reuse the 2008 command.
+                        // On 2012, 2012 R2 and 2016, the _WINRT command overrides the shared one.
+                        // Features without it reuse the 2008 R2 command.
                         strEnableCmd = m_resManager.GetString(strFeatureID.ToUpperInvariant() + "_DISMCMD_WINRT");
                         if (string.IsNullOrEmpty(strEnableCmd))
                             strEnableCmd = m_resManager.GetString(strFeatureID.ToUpperInvariant() + "_DISMCMD");
@@ -149,15 +150,15 @@ namespace VmIISFeaturesEngine
             Enums.OSVersion nCurrOSVersion = GeneralUtilProvider.GetOSVersion();
             switch (nCurrOSVersion)
             {
-                case Enums.OSVersion.VIRTUALMACHINE_WINDOWS_2003:
+                case Enums.OSVersion.Win2K8:
                     {
                         strDependencyInStrFormat = m_resManager.GetString(strFeatureID.ToUpperInvariant() + "_DEP_SRVMGRCMD");
                         break;
                     }
-                case Enums.OSVersion.VIRTUALMACHINE_WINDOWS_2008:
-                case Enums.OSVersion.VIRTUALMACHINE_WINDOWS_2008_R2:
-                case Enums.OSVersion.VIRTUALMACHINE_WINDOWS_2012:
-                case Enums.OSVersion.VIRTUALMACHINE_WINDOWS_2012_R2:
+                case Enums.OSVersion.Win2K8R2:
+                case Enums.OSVersion.Win2K12:
+                case Enums.OSVersion.Win2K12R2:
+                case Enums.OSVersion.Win2K16:
                     {
                         strDependencyInStrFormat = (m_resManager.GetString(strFeatureID.ToUpperInvariant() + "_DEP_DISMCMD"));
                         break;
