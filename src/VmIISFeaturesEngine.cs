@@ -97,17 +97,19 @@ namespace VmIISFeaturesEngine
             {
                 strCmd = "-install";
             }
+            // A copy for this run alone, so a second run names the dependencies again.
+            List<string> lstCmdFeatureList = new List<string>(m_lstCurrentFeatureList);
             foreach (VmFeatureInfoInternal featureInfo in m_lstFeatureInfo)
             {
                 strCmd +=this.FormCommand(featureInfo.Command);
                 foreach (string dependency in featureInfo.Dependency)
                 {
-                    // m_lstCurrentFeatureList starts as every requested id, so a dependency that
+                    // lstCmdFeatureList starts as every requested id, so a dependency that
                     // was itself requested, or already added for an earlier feature, is skipped
                     // and each feature name goes into the command once.
-                    if(!m_lstCurrentFeatureList.Contains(dependency))
+                    if(!lstCmdFeatureList.Contains(dependency))
                     {
-                        m_lstCurrentFeatureList.Add(dependency);
+                        lstCmdFeatureList.Add(dependency);
                         strCmd += this.FormCommand(m_featureDictionary.GetFeatureEnableCommand(dependency));
                     }
                 }
@@ -206,6 +208,7 @@ namespace VmIISFeaturesEngine
             exeCommand.Start();
             // Blocks until the tool exits, so the status re-check sees its changes.
             exeCommand.WaitForExit();
+            exeCommand.Dispose();
         }
     }
 

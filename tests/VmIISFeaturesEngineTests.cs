@@ -115,6 +115,11 @@ namespace VmIISFeaturesEngine.Tests
                 + " /FeatureName:IIS-ISAPIFilter /FeatureName:IIS-WindowsAuthentication /FeatureName:IIS-NetFxExtensibility45 /norestart",
                 File.ReadAllText(CommandLog).Trim());
             Assert.Equal(new List<VmPrereqStatus> { VmPrereqStatus.Unknown, VmPrereqStatus.Enabled, VmPrereqStatus.Unknown }, lstStatus);
+
+            // A retry, as after a failed enable, names the same features again.
+            string strFirstCommand = File.ReadAllText(CommandLog);
+            engine.EnablePrereqList();
+            Assert.Equal(strFirstCommand, File.ReadAllText(CommandLog));
         }
 
         [Fact]
