@@ -32,7 +32,7 @@ namespace VmIISFeaturesEngine
             return nFeatureLevel;
         }
 
-        public string GetFeatureDescrption(string strFeatureID)
+        public string GetFeatureDescription(string strFeatureID)
         {
             // The initial empty value is overwritten. A missing entry returns null.
             string strDescr = string.Empty;
@@ -47,7 +47,7 @@ namespace VmIISFeaturesEngine
             return strRegPath;
         }
 
-        public string GetFeatureRegKeyTaget(string strFeatureID)
+        public string GetFeatureRegKeyTarget(string strFeatureID)
         {
             string strRegKeyTarget = string.Empty;
             strRegKeyTarget = m_resManager.GetString(strFeatureID.ToUpperInvariant() + "_REGKEY_TARGET");

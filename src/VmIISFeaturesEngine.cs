@@ -30,7 +30,7 @@ namespace VmIISFeaturesEngine
             foreach (string strFeatureId in lstStringPrereqList)
             {
                 m_lstCurrentFeatureList.Add(strFeatureId);
-                string strDescription = m_featureDictionary.GetFeatureDescrption(strFeatureId);
+                string strDescription = m_featureDictionary.GetFeatureDescription(strFeatureId);
                 // An id with no description is dropped from the returned list and from
                 // m_lstFeatureInfo, but it stays in m_lstCurrentFeatureList, so it is still never
                 // added again as a dependency.
@@ -46,7 +46,7 @@ namespace VmIISFeaturesEngine
                     
                     newFeatureInfo.Description = strDescription;
                     newFeatureInfo.RegistryKey = m_featureDictionary.GetFeatureRegKey(strFeatureId);
-                    newFeatureInfo.RegistryKeyTarget = m_featureDictionary.GetFeatureRegKeyTaget(strFeatureId);
+                    newFeatureInfo.RegistryKeyTarget = m_featureDictionary.GetFeatureRegKeyTarget(strFeatureId);
                     newFeatureInfo.RegistryPath = m_featureDictionary.GetFeatureRegPath(strFeatureId);
                     // A failed check gives Unknown, never a disabled state, because a missing
                     // registry value can't tell "off" from "absent".
