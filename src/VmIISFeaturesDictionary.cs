@@ -160,7 +160,7 @@ namespace VmIISFeaturesEngine
                 case Enums.OSVersion.Win2K12R2:
                 case Enums.OSVersion.Win2K16:
                     {
-                        strDependencyInStrFormat = (m_resManager.GetString(strFeatureID.ToUpperInvariant() + "_DEP_DISMCMD"));
+                        strDependencyInStrFormat = m_resManager.GetString(strFeatureID.ToUpperInvariant() + "_DEP_DISMCMD");
                         break;
                     }
             }
