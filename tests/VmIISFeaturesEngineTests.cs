@@ -118,6 +118,7 @@ namespace VmIISFeaturesEngine.Tests
 
             // A retry, as after a failed enable, names the same features again.
             string strFirstCommand = File.ReadAllText(CommandLog);
+            File.Delete(CommandLog);
             engine.EnablePrereqList();
             Assert.Equal(strFirstCommand, File.ReadAllText(CommandLog));
         }
